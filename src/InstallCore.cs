@@ -35,4 +35,32 @@ namespace JalviRen
         public string Stage = "";
         public string Detail = "";
     }
+
+    /// <summary>What a check concluded.</summary>
+    enum InstallStatus
+    {
+        UpToDate,
+        Updated,
+        /// <summary>The release host could not be reached; the installed release stays playable.</summary>
+        Offline,
+        Failed,
+    }
+
+    /// <summary>A release as the release host publishes it in manifest.json.</summary>
+    sealed class ReleaseManifest
+    {
+        public int Release;
+        /// <summary>Seals the release's content; the launch handshake hands it on to the game.</summary>
+        public string Seal = "";
+    }
+
+    /// <summary>Keeps the client installed and up to date from the release host.</summary>
+    static class Installer
+    {
+        /// <summary>A client of its own for each caller, so that each keeps its own timeout.</summary>
+        public static HttpClient NewHttp(TimeSpan timeout)
+        {
+            return new HttpClient { Timeout = timeout };
+        }
+    }
 }

@@ -33,7 +33,7 @@ namespace JalviRen
 
         public static LauncherConfig Load()
         {
-            return new LauncherConfig();
+            return LoadOverrides(new LauncherConfig());
         }
 
         private static LauncherConfig LoadOverrides(LauncherConfig c)
