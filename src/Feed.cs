@@ -115,7 +115,7 @@ namespace JalviRen
             return result;
         }
 
-        static string Str(Dictionary<string, object> d, string key)
+        internal static string Str(Dictionary<string, object> d, string key)
         {
             // Non-string values become text through ToString. A missing or null value becomes
             // empty.
