@@ -31,6 +31,7 @@ namespace JalviRen
         readonly FlowLayoutPanel _news = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         readonly ProgressBar _bar = new ProgressBar();
         readonly Label _server, _notice, _progress, _message;
+        InstallResult _installed;
 
         public LobbyForm(LauncherConfig cfg)
         {
@@ -77,6 +78,7 @@ namespace JalviRen
             Controls.Add(_menu);
 
             _frames.Tick += (s, e) => Frame();
+            _play.Click += (s, e) => Play();
         }
 
         static Label Line(int width, string text)
@@ -130,6 +132,7 @@ namespace JalviRen
             {
                 InstallResult installed = await Installer.CheckAsync(_cfg, new Progress<InstallProgress>(ShowProgress), _closing.Token);
                 _message.Text = installed.Message + (installed.Note.Length > 0 ? " " + installed.Note : "");
+                _installed = installed;
                 _play.Enabled = installed.Manifest != null;
                 FeedData feed;
                 try
@@ -151,10 +154,19 @@ namespace JalviRen
             }
         }
 
+        void Play()
+        {
+            string message;
+            if (Game.Start(_cfg, _installed, _dx.Checked, out message))
+                _ambience.Strike();
+            _message.Text = message;
+        }
+
         void ShowProgress(InstallProgress p)
         {
             _progress.Text = p.Stage + " " + p.Detail + (p.Total > 0 ? " (" + p.Done / 1024 + " of " + p.Total / 1024 + " KiB)" : "");
-            _bar.Value = p.Total > 0 ? (int)Math.Min(100, 100 * p.Done / p.Total) : 0;
+            if (p.Total > 0)
+                _bar.Value = (int)Math.Min(100, 100 * p.Done / p.Total);
         }
 
         void ShowFeed(FeedData feed)
