@@ -122,17 +122,8 @@ namespace JalviRen
         {
             Directory.CreateDirectory(cfg.StateDir);
             string statePath = Path.Combine(cfg.StateDir, "manifest.json");
-            ReleaseManifest installed = null;
-            try
-            {
-                if (File.Exists(statePath))
-                    installed = ReleaseManifest.Parse(File.ReadAllText(statePath));
-            }
-            catch (Exception e) when (e is ArgumentException || e is FormatException)
-            {
-                // A state file that does not parse is as good as none: the release is installed anew.
-                Log.Write("installed manifest unreadable: " + e.Message);
-            }
+            // Written only after a manifest parsed and was installed.
+            ReleaseManifest installed = File.Exists(statePath) ? ReleaseManifest.Parse(File.ReadAllText(statePath)) : null;
             var result = new InstallResult { Manifest = installed, Release = installed == null ? 0 : installed.Release };
             Log.Write("install check: release " + result.Release + " installed, asking " + cfg.UpdateUrl);
             try

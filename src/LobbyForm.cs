@@ -130,14 +130,13 @@ namespace JalviRen
             _frames.Start();
             try
             {
-                InstallResult installed = await Installer.CheckAsync(_cfg, new Progress<InstallProgress>(ShowProgress), _closing.Token);
-                _message.Text = installed.Message + (installed.Note.Length > 0 ? " " + installed.Note : "");
-                _installed = installed;
-                _play.Enabled = installed.Manifest != null;
+                _installed = await Installer.CheckAsync(_cfg, new Progress<InstallProgress>(ShowProgress), _closing.Token);
+                _message.Text = _installed.Message + (_installed.Note.Length > 0 ? " " + _installed.Note : "");
+                _play.Enabled = _installed.Manifest != null;
                 FeedData feed;
                 try
                 {
-                    feed = await Feed.LoadAsync(_cfg, _closing.Token, installed.Release);
+                    feed = await Feed.LoadAsync(_cfg, _closing.Token, _installed.Release);
                 }
                 catch (Exception ex) when (!_closing.IsCancellationRequested)
                 {

@@ -13,8 +13,6 @@ namespace JalviRen
         /// <summary>One short sentence for the log and the screen.</summary>
         public static string Explain(Exception e)
         {
-            if (e is AggregateException && e.InnerException != null)
-                e = e.GetBaseException();
             // HttpClient tells its own time-out only as a cancelled task.
             if (e is TaskCanceledException)
                 return "no answer in time";
