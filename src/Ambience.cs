@@ -10,7 +10,7 @@ namespace JalviRen
     // light sources, two drifting smoke layers, rising embers, sparks around
     // the orb, fire breath from the maw, crater eruptions, glints and
     // lightning strikes.
-    internal sealed class Ambience
+    internal sealed class Ambience : IDisposable
     {
         private const float RimCycle = 8f, RimRun = 2.2f, RimFlash = 0.7f;
         private static readonly PointF Orb = new PointF(482f, 437f);
@@ -134,6 +134,17 @@ namespace JalviRen
             // Pre-ages each ember to a random point of its life and lifts it to match. The first
             // frame then shows a settled field instead of every ember appearing at once.
             for (int i = 0; i < Embers; i++) { var m = NewEmber(); m.Age = (float)_rng.NextDouble() * m.Life; m.Y += m.VY * m.Age; _motes.Add(m); }
+        }
+
+        /// <summary>
+        /// Releases the cached smoke tiles, the brush and the bolt tint. The art handed in stays
+        /// the caller's.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (var tile in _smokeTiles) if (tile != null) tile.Dispose();
+            _brush.Dispose();
+            _boltTint.Dispose();
         }
 
         private PointF Map(PointF p) { return new PointF(_ox + p.X * _s, _oy + p.Y * _s); }

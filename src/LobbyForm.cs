@@ -116,6 +116,12 @@ namespace JalviRen
             Invalidate(false);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _ambience.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.DrawImageUnscaled(_background, 0, 0);
