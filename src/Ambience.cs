@@ -165,8 +165,8 @@ namespace JalviRen
                 // With no bolt images this is Next(1), always 0. DrawBolt reduces the index modulo
                 // the array length anyway.
                 _bolt = _rng.Next(_bolts == null ? 1 : Math.Max(1, _bolts.Length));
-                PointF or = BoltSpots[_rng.Next(BoltSpots.Length)];
-                _boltAt = new PointF(or.X - 25f + (float)_rng.NextDouble() * 50f, or.Y);
+                PointF spot = BoltSpots[_rng.Next(BoltSpots.Length)];
+                _boltAt = new PointF(spot.X - 25f + (float)_rng.NextDouble() * 50f, spot.Y);
             }
             // _breathT is -1 when idle. It stays active until 2.2 s so the glow can fade, and no
             // new breath is scheduled before then.
@@ -319,10 +319,10 @@ namespace JalviRen
                 Glow(g, Flasks[i], 9f, Color.FromArgb((int)(90f + 90f * s), 210, 150, 255));
             }
             // A warm glow over the logo that rises and fades in the first moments.
-            float espera = Math.Max(0f, 1f - Math.Abs(t - 0.6f) / 0.6f);
+            float logoWarmth = Math.Max(0f, 1f - Math.Abs(t - 0.6f) / 0.6f);
             // A triangle peaking at 150 alpha at t = 0.6 s. It is zero from 1.2 s on, where Glow
             // skips it.
-            Glow(g, LogoCentre, 340f, Color.FromArgb((int)(150f * espera), 255, 220, 150));
+            Glow(g, LogoCentre, 340f, Color.FromArgb((int)(150f * logoWarmth), 255, 220, 150));
             DrawRim(g, t);
             // The alpha can reach 80+70+150 = 300 before the clamp, and Color.FromArgb throws
             // above 255.
