@@ -85,10 +85,6 @@ namespace JalviRen
         private static readonly PointF[] BoltSpots = { new PointF(535f, -30f), new PointF(1135f, -30f) };
         private static readonly PointF Sky = new PointF(857f, 260f);
         private static readonly PointF LogoCentre = new PointF(857f, 280f);
-        /// <summary>
-        /// RimStart also sets the eruption decay rate, the trail's radius step and the running
-        /// glint's strength, so changing it changes all four.
-        /// </summary>
         private const float BoltW = 196f, BoltH = 522f, RimStart = 0.9f;
         private static readonly Blend Falloff = new Blend
         { Positions = new[] { 0f, 0.2f, 0.4f, 0.6f, 0.8f, 1f }, Factors = new[] { 0f, 0.076f, 0.231f, 0.441f, 0.7f, 1f } };
@@ -196,7 +192,7 @@ namespace JalviRen
                 _nextLogoGlint = _time + 2.5f + (float)_rng.NextDouble() * 2.5f;
             }
             // Eruptions decay at 0.9 per second, about 1.1 s from full.
-            _erupt = Math.Max(0f, _erupt - dt * RimStart);
+            _erupt = Math.Max(0f, _erupt - dt * 0.9f);
             if (_time >= _nextErupt)
             {
                 _erupt = 1f; _nextErupt = _time + 7f + (float)_rng.NextDouble() * 7f;
@@ -264,7 +260,7 @@ namespace JalviRen
             {
                 Burst = true, X = Crater.X - 20f + (float)_rng.NextDouble() * 40f, Y = Crater.Y - 8f + (float)_rng.NextDouble() * 12f,
                 VX = -45f + (float)_rng.NextDouble() * 90f, VY = -(170f + (float)_rng.NextDouble() * 130f),
-                Life = BreathTime + (float)_rng.NextDouble() * 1.4f, Size = 3f + (float)_rng.NextDouble() * 5f
+                Life = 1.2f + (float)_rng.NextDouble() * 1.4f, Size = 3f + (float)_rng.NextDouble() * 5f
             };
         }
         private Mote NewSpark()
@@ -462,9 +458,9 @@ namespace JalviRen
                     {
                         float fade = (float)Math.Pow(1f - j / 14f, 1.3);
                         PointF v = OnRim(sign * (sweep - j * 0.008f));
-                        Glow(g, v, 20f - j * RimStart, Color.FromArgb((int)(220f * fade), 255, 236, 180));
+                        Glow(g, v, 20f - j * 0.9f, Color.FromArgb((int)(220f * fade), 255, 236, 180));
                     }
-                    Glint(g, OnRim(sign * sweep), RimStart);
+                    Glint(g, OnRim(sign * sweep), 0.9f);
                 }
             }
             else if (p < RimRun + RimFlash)
