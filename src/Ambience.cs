@@ -247,7 +247,7 @@ namespace JalviRen
         {
             // Angles from about π-0.17 to π+0.32 rad point left, from slightly down to a little
             // up, at 460 to 680 source px/s.
-            double a = 2.971592653589793 + _rng.NextDouble() * 0.49; float speed = 460f + (float)_rng.NextDouble() * 220f;
+            double a = Math.PI - 0.17 + _rng.NextDouble() * 0.49; float speed = 460f + (float)_rng.NextDouble() * 220f;
             return new Mote
             {
                 Fire = true, X = Maw.X - 8f + (float)_rng.NextDouble() * 16f, Y = Maw.Y - 6f + (float)_rng.NextDouble() * 14f,
