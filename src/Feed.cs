@@ -128,8 +128,7 @@ namespace JalviRen
         {
             if (path.Length == 0)
                 return "";
-            bool abs = Uri.TryCreate(path, UriKind.Absolute, out Uri parsed);
-            if (abs)
+            if (Uri.TryCreate(path, UriKind.Absolute, out Uri parsed))
             {
                 // Discord is not the launcher's own site, but its links are allowed as well.
                 bool trusted = (parsed.Scheme == Uri.UriSchemeHttps || parsed.Scheme == Uri.UriSchemeHttp)
